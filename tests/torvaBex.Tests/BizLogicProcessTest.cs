@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
+using static torvaBex.Tests.TestSite;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,8 +11,6 @@ namespace torvaBex.Tests
 {
     public class BizLogicProcessTest
     {
-        private static readonly Tuple<string, Action<Form>> CloseNotice = Tuple.Create<string, Action<Form>>("WebNotice", f => f.Close());
-
         [Fact]
         public void NoExecNoticeEndsAfterTheNoticeBeforeAnyDownload()
         {
@@ -19,7 +18,7 @@ namespace torvaBex.Tests
             {
                 site.Put("scm2/notice.html", "  <!-- noExec -->\n<p>점검 중</p>");
                 site.Deploy("Newtonsoft.Json.dll", "json", new DateTime(2026, 12, 1, 10, 0, 0));
-                List<string> answered = TestSite.Answer(CloseNotice);
+                List<string> answered = site.Answer(("WebNotice", f => f.Close()));
 
                 new BizLogicProcess(site.ExeFileName, site.RootUrl).RunProcess(null, new List<string>());
 
@@ -52,10 +51,12 @@ namespace torvaBex.Tests
                 string leftover = Path.Combine(site.ExeDir, "UpdateTemp", "x.fordelete");
                 File.WriteAllText(leftover, "");
                 File.WriteAllText(Path.Combine(site.ExeDir, "old.updateDelete"), "");
+                List<string> shownForms = site.Answer();
 
                 FileNotFoundException ex = Assert.Throws<FileNotFoundException>(() => blp.RunProcess(null, new List<string> { updater }));
 
                 Assert.Contains(Path.Combine(site.ExeDir, "GF.SCM.Login.dll"), ex.Message);
+                Assert.Empty(shownForms);
                 Assert.Equal("new json", File.ReadAllText(json));
                 Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), File.GetLastWriteTime(json));
                 Assert.Equal("local message", File.ReadAllText(message));
@@ -80,6 +81,73 @@ namespace torvaBex.Tests
             Assert.Equal(2, raised);
             Assert.Equal(2, blp.GetChildData("RUNCOUNT"));
             Assert.Null(blp.GetChildData("unknown"));
+        }
+
+        [Fact]
+        public void CancelOnLoginEndsWithNoUpdater()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.InstallForms();
+                List<string> answered = site.Answer(("LoginForm", f => Click(f, "btnCancel")));
+
+                new BizLogicProcess(site.ExeFileName, site.RootUrl).RunProcess(null, new List<string>());
+
+                Assert.Equal(new[] { "LoginForm" }, answered);
+            }
+        }
+
+        [Fact]
+        public void LoginDllWithoutLoginFormEndsTheStart()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.InstallForms();
+                File.Copy(Path.Combine(site.ExeDir, "GF.SCM.Updater.dll"), Path.Combine(site.ExeDir, "GF.SCM.Login.dll"), true);
+
+                Exception ex = Assert.Throws<Exception>(() => new BizLogicProcess(site.ExeFileName, site.RootUrl).RunProcess(null, new List<string> { "GF.SCM.Login.dll" }));
+
+                Assert.Equal("LoginForm : Form 만 로드 가능", ex.Message);
+            }
+        }
+
+        [Theory]
+        [InlineData("DEVELOPER_AUTH_KEY", "user_id: alice\r\ndeveloper_user: alice")]
+        [InlineData("other key", "user_id: alice")]
+        public void DeveloperAuthKeyMakesTheUserDeveloperUser(string authKey, string expected)
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.InstallForms();
+                string updater = null;
+                site.Answer(("LoginForm", f => { Type(f, "txtUserId", "alice"); Type(f, "txtAuthKey", authKey); Click(f, "btnOK"); }),
+                    ("UpdateClient", f => { updater = Text(f, "lblInfo"); Click(f, "btnOK"); }),
+                    ("GFMain", f => Click(f, "btnClose")));
+
+                new BizLogicProcess(site.ExeFileName, site.RootUrl).RunProcess(null, new List<string>());
+
+                Assert.Equal(expected, updater);
+            }
+        }
+
+        [Fact]
+        public void MainGetsTheLoginWsUrlAndShowsAgainOnReload()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.InstallForms();
+                List<string> mains = new List<string>();
+                List<string> answered = site.Answer(("LoginForm", f => { Type(f, "txtUserId", "alice"); Type(f, "txtWsUrl", "http://x/ws//"); Click(f, "btnOK"); }),
+                    ("UpdateClient", f => Click(f, "btnOK")),
+                    ("GFMain", f => { mains.Add(Text(f, "lblInfo")); Click(f, "btnReload"); }),
+                    ("GFMain", f => { mains.Add(Text(f, "lblInfo")); Click(f, "btnClose"); }));
+
+                new BizLogicProcess(site.ExeFileName, site.RootUrl).RunProcess("dev1", new List<string>());
+
+                Assert.Equal(new[] { "LoginForm", "UpdateClient", "GFMain", "GFMain" }, answered);
+                Assert.Equal("WebServiceUrl: http://x/ws\r\nuser_id: alice\r\nDeveloperName: dev1\r\nrun 1", mains[0]);
+                Assert.EndsWith("run 2", mains[1]);
+            }
         }
     }
 }

@@ -22,6 +22,7 @@ namespace torvaBex.Tests
         public readonly List<string> Requests = new List<string>();
         private readonly HttpListener listener = new HttpListener();
         private readonly StringBuilder fileList = new StringBuilder();
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
 
         public TestSite()
         {
@@ -51,15 +52,36 @@ namespace torvaBex.Tests
         /// </summary>
         public void Deploy(string fileName, string text, DateTime lastModified)
         {
-            string dir = Directory.CreateDirectory(Path.Combine(this.SiteDir, "updateFiles", "deploy")).FullName;
-            using (FileStream fs = File.Create(Path.Combine(dir, fileName + ".gz")))
+            using (FileStream fs = File.Create(Path.Combine(this.DeployDir, fileName + ".gz")))
             using (GZipStream gz = new GZipStream(fs, CompressionMode.Compress))
             {
                 byte[] data = Encoding.UTF8.GetBytes(text);
                 gz.Write(data, 0, data.Length);
             }
+            this.AddRow(fileName, lastModified);
+        }
+
+        /// <summary>
+        /// 빌드된 대역 폼(GF.SCM.*.dll)을 exe 폴더에 두고, 최신 파일로 RecentFileList.xml 에 행 추가
+        /// </summary>
+        public void InstallForms()
+        {
+            DateTime installed = new DateTime(2026, 12, 1);
+            foreach (string fileName in new[] { "GF.SCM.Login.dll", "GF.SCM.Updater.dll", "GF.SCM.Main.dll" })
+            {
+                string path = Path.Combine(this.ExeDir, fileName);
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(TestSite).Assembly.Location), fileName), path);
+                File.SetLastWriteTime(path, installed);
+                this.AddRow(fileName, installed);
+            }
+        }
+
+        private string DeployDir { get { return Directory.CreateDirectory(Path.Combine(this.SiteDir, "updateFiles", "deploy")).FullName; } }
+
+        private void AddRow(string fileName, DateTime lastModified)
+        {
             this.fileList.AppendFormat("<File><FileName>{0}</FileName><FilePath></FilePath><DateTimeLastModified>{1:s}</DateTimeLastModified></File>", fileName, lastModified);
-            File.WriteAllText(Path.Combine(dir, "RecentFileList.xml"), "<RecentFileList>" + this.fileList + "</RecentFileList>");
+            File.WriteAllText(Path.Combine(this.DeployDir, "RecentFileList.xml"), "<RecentFileList>" + this.fileList + "</RecentFileList>");
         }
 
         private void Serve()
@@ -85,27 +107,35 @@ namespace torvaBex.Tests
         }
 
         /// <summary>
-        /// 사용자처럼 창에 응답: 열린 창 중 formType 인 창이 뜨면 answer 실행(순서대로 하나씩)
+        /// 사용자처럼 창에 응답: 이름이 form 인 창이 뜨면 answer 실행(순서대로 하나씩), 그 밖의 창은 닫음. 뜬 창 이름 목록 반환
         /// </summary>
-        public static List<string> Answer(params Tuple<string, Action<Form>>[] steps)
+        public List<string> Answer(params (string form, Action<Form> answer)[] steps)
         {
-            List<string> answered = new List<string>();
-            Queue<Tuple<string, Action<Form>>> queue = new Queue<Tuple<string, Action<Form>>>(steps);
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
-            timer.Tick += (s, e) =>
+            List<string> shownForms = new List<string>();
+            Queue<(string form, Action<Form> answer)> queue = new Queue<(string form, Action<Form> answer)>(steps);
+            this.timer.Tick += (s, e) =>
             {
-                if (queue.Count == 0) { timer.Stop(); return; }
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == queue.Peek().Item1);
-                if (form == null) return;
-                answered.Add(form.GetType().Name);
-                queue.Dequeue().Item2(form);
+                Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && (queue.Count == 0 || f.GetType().Name == queue.Peek().form));
+                if (shown == null) return;
+                shownForms.Add(shown.GetType().Name);
+                if (queue.Count == 0)
+                    shown.Close();
+                else
+                    queue.Dequeue().answer(shown);
             };
-            timer.Start();
-            return answered;
+            this.timer.Start();
+            return shownForms;
         }
+
+        public static string Text(Form form, string name) { return form.Controls.Find(name, true)[0].Text; }
+
+        public static void Type(Form form, string name, string text) { form.Controls.Find(name, true)[0].Text = text; }
+
+        public static void Click(Form form, string name) { ((Button)form.Controls.Find(name, true)[0]).PerformClick(); }
 
         public void Dispose()
         {
+            this.timer.Dispose();
             this.listener.Close();
             try { Directory.Delete(Path.GetDirectoryName(this.SiteDir), true); }
             catch (Exception) { }

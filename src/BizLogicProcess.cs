@@ -284,7 +284,7 @@ namespace torvaBex
                 foreach (string nfile in noUpFileList)
                 {
                     if (fileListString.Contains(nfile, StringComparer.InvariantCultureIgnoreCase))
-                        fileListString.Remove(nfile);
+                        fileListString.RemoveAll(f => string.Equals(f, nfile, StringComparison.InvariantCultureIgnoreCase));
                 }
 
                 this.FileDownload(fileListString);

@@ -332,9 +332,11 @@ namespace torvaBex
                         // 다운로드 파일이 기존 파일이랑 다른 경우에만 다운로드
                         Uri fileUrl = new Uri(urlFiles, fileName + ".gz");
                         string tempFilePath = Path.GetTempFileName() + ".gz";
+                        File.Delete(Path.ChangeExtension(tempFilePath, null));
                         GFExecLog.WriteLog("필수 파일 다운로드 : {0}", Path.GetFileName(tempFilePath));
                         wcFile.DownloadFile(fileUrl, tempFilePath);
                         string gunzipFile = ZipUtil.Decompress(tempFilePath, this.exeFilePath);
+                        File.Delete(tempFilePath);
                         string dstFilePathForDelete = Path.Combine(this.exeFilePathTemp, gunzipFile + ".fordelete");
                         File.Move(gunzipFile, dstFilePathForDelete);
                         GFExecLog.WriteLog("필수 파일 압축 해제 완료 : {0}", dstFilePathForDelete);

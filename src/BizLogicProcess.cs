@@ -367,7 +367,11 @@ namespace torvaBex
                                 File.Move(dstFilePathForDelete, locaFile);
                                 File.SetLastWriteTime(locaFile, DateTime.Parse(rowFile["DateTimeLastModified"].ToString()));
                             }
-                            catch (Exception) { }
+                            catch (Exception)
+                            {
+                                if (!File.Exists(locaFile))
+                                    throw;
+                            }
                             finally
                             {
                                 if (File.Exists(dstFilePathForDelete))

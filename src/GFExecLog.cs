@@ -58,9 +58,9 @@ namespace torvaBex
             try
             {
                 string desc = string.Format(description, args);
-                string line = string.Format("{0} | {1,5} | {2} | {3}", ProcessID, (_idx++).ToString("D8"), DateTime.Now.ToString("HH:mm:ss:fff"), desc);
                 lock (_locker)
                 {
+                    string line = string.Format("{0} | {1,5} | {2} | {3}", ProcessID, (_idx++).ToString("D8"), DateTime.Now.ToString("HH:mm:ss:fff"), desc);
                     using (StreamWriter sw = File.AppendText(GetLogFilePath()))
                     {
                         sw.WriteLine(line);

@@ -55,6 +55,8 @@ namespace torvaBex
                         frm.Dispose();
                     frm = null;
                 }
+                else
+                    frm.Dispose();
                 return dr;
             }
             catch (ThreadAbortException) { return dr; }

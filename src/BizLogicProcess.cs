@@ -379,9 +379,9 @@ namespace torvaBex
                             }
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show(string.Format("file.Key : {0}\r\nException : {1}", fileName, ex2), "FileDownload", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(string.Format("file.Key : {0}\r\nException : {1}", fileName, ex), "FileDownload", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                 }
             }

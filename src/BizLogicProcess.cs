@@ -260,7 +260,7 @@ namespace torvaBex
             hwr.Method = "HEAD";
             try
             {
-                using ((HttpWebResponse)hwr.GetResponse()) { }
+                using (hwr.GetResponse()) { }
                 return true;
             }
             catch (WebException)

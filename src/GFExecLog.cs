@@ -48,8 +48,7 @@ namespace torvaBex
                     Directory.CreateDirectory(_logRoot);
             }
 
-            DateTime dtNow = DateTime.Now;
-            return Path.Combine(_logRoot, string.Format("{0}.log", dtNow.ToString("yyyyMMdd")));
+            return Path.Combine(_logRoot, string.Format("{0}.log", DateTime.Now.ToString("yyyyMMdd")));
         }
 
         static public void WriteLog(string description, params object[] args)

@@ -573,7 +573,7 @@ namespace torvaBex
         /// </summary>
         private void RunMain()
         {
-            #region 11. 메인 실행
+            #region 메인 실행
             try
             {
                 if (this.passData.ContainsKey("ws_url") && this.passData["ws_url"] != null)
@@ -615,7 +615,7 @@ namespace torvaBex
             {
                 MessageBox.Show(string.Format("{0}", ex));
             }
-            #endregion 11. 메인 실행
+            #endregion 메인 실행
         }
 
         #endregion
